@@ -1,0 +1,11 @@
+namespace IpnServer
+{
+    public partial class _Default
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlHead Head1;
+
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+
+        protected global::System.Web.UI.WebControls.Label lblEvaluation;
+    }
+}
