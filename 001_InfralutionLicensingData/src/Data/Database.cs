@@ -8,6 +8,7 @@ using System.IO;
 using System.Data.SqlClient;
 using System.Xml;
 using System.Data.Common;
+using System.Security.Cryptography;
 using Infralution.Licensing.ASP;
 
 namespace Infralution.Licensing.Data {

@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds every project and runs the tests on Mono.
+set -eu
+cd "$(dirname "$0")/.."
+dotnet build InfralutionIpnServer.slnx -nologo -v q
+status=0
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/bin/Debug/net48/Tests.dll -noshadow | tee .run-tests.log || status=$?
+summary=$(grep -E "Tests +Total:" .run-tests.log | tail -1)
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
+failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
+skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
+rm -f .run-tests.log
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+exit $status
