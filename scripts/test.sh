@@ -1,8 +1,14 @@
 #!/usr/bin/env bash
-# Builds every project and runs the tests on Mono.
+# Builds every project, starts the IPN Server and its stand-ins (scripts/start.sh, in .run/test, on the
+# same ports as the README's start command, which must not be running), runs the tests on Mono, stops them.
 set -eu
 cd "$(dirname "$0")/.."
 dotnet build InfralutionIpnServer.slnx -nologo -v q
+export RUN_DIR=.run/test
+bash scripts/stop.sh
+rm -rf "$RUN_DIR"
+trap 'bash scripts/stop.sh' EXIT
+bash scripts/start.sh
 status=0
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/bin/Debug/net48/Tests.dll -noshadow | tee .run-tests.log || status=$?
