@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the IPN Server with its stand-ins, each on 127.0.0.1: the SQL Server stand-in (14330), an SMTP
-# stand-in writing a maildir (2525), then mono-fastcgi-server4 (9000) behind nginx (8080) serving
+# stand-in writing a maildir (2525), the PayPal stand-in (8081), the Authentication Server stand-in (8082), then mono-fastcgi-server4 (9000) behind nginx (8080) serving
 # 002_IpnServer/src/IpnServer. A new database is installed and configured by the library's example.
 # Their files and logs go to RUN_DIR (default .run); scripts/stop.sh stops them.
 set -eu
@@ -25,6 +25,8 @@ start() {  # name, command...
 [ -f "$app/bin/IpnServer.dll" ] || dotnet build InfralutionIpnServer.slnx -nologo -v q
 start sqlserver /usr/bin/python3 stubs/sqlserver/sqlserver.py 14330 "$run/db"
 start smtp /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$run/mail"
+start paypal /usr/bin/python3 stubs/paypal/paypal.py 8081 http://127.0.0.1:8080/Default.aspx
+start authserver /usr/bin/python3 stubs/authserver/authserver.py 8082 "$run/authserver"
 wait_port 14330
 if [ ! -f "$run/db/IpnServer.sqlite" ]; then
     mono 001_InfralutionLicensingData/examples/ConfigureServer/bin/Debug/net48/ConfigureServer.exe \
@@ -57,7 +59,7 @@ http {
 }
 CONF
 start nginx nginx -c "$run/nginx.conf" -p "$run"
-wait_port 2525; wait_port 9000; wait_port 8080
+wait_port 2525; wait_port 8081; wait_port 8082; wait_port 9000; wait_port 8080
 # the first request compiles the page
 for _ in $(seq 1 120); do
     curl -sf -o /dev/null http://127.0.0.1:8080/Default.aspx && { echo "IPN Server on http://127.0.0.1:8080/Default.aspx"; exit 0; }

@@ -20,7 +20,8 @@ namespace Tests
     {
         public const string Page = "http://127.0.0.1:8080/Default.aspx";
         public static readonly string AppPath = Path.Combine(Services.Root, "002_IpnServer/src/IpnServer");
-        static readonly string MailPath = Path.Combine(Services.Root, Environment.GetEnvironmentVariable("RUN_DIR") ?? ".run/test", "mail/new");
+        static readonly string RunPath = Path.Combine(Services.Root, Environment.GetEnvironmentVariable("RUN_DIR") ?? ".run/test");
+        static readonly string MailPath = Path.Combine(RunPath, "mail/new");
 
         public static string NewId()
         {
@@ -52,11 +53,14 @@ namespace Tests
             return form;
         }
 
+        /// <summary>
+        /// Send a notification through the PayPal stand-in, which posts it to the page; returns the page
+        /// </summary>
         public static string Post(NameValueCollection form)
         {
             using (WebClient client = new WebClient())
             {
-                return Encoding.UTF8.GetString(client.UploadValues(Page, form));
+                return Encoding.UTF8.GetString(client.UploadValues("http://127.0.0.1:8081/send", form));
             }
         }
 
@@ -87,6 +91,16 @@ namespace Tests
             return Directory.GetFiles(MailPath).Select(File.ReadAllText)
                 .Where(m => m.Contains("\nTo: " + to + "\n"))
                 .Select(m => m.Substring(m.IndexOf("\nSubject: ") + 1)).ToList();
+        }
+
+        /// <summary>
+        /// What the Authentication Server stand-in keeps for a key ("Method.name" to value)
+        /// </summary>
+        public static Dictionary<string, string> AuthenticationServer(string key)
+        {
+            string path = Path.Combine(RunPath, "authserver", key + ".txt");
+            if (!File.Exists(path)) return new Dictionary<string, string>();
+            return File.ReadAllLines(path).Select(l => l.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p[1]);
         }
 
         public static bool LogKept(string transactionId)

@@ -59,7 +59,7 @@ namespace IpnServer
 
             // we need to send back exactly what we got - see paypal IPN Integration Guide.   Note that
             // casing of parameters must be preserved
-            string postData = "cmd = _notify-validate";
+            string postData = "cmd=_notify-validate";
             foreach (string key in Request.Form)
             {
                 string value = Encode(Request.Form[key]);
@@ -71,6 +71,10 @@ namespace IpnServer
             if (payPalData.test_ipn)
             {
                 url = "https://www.sandbox.paypal.com/cgi-bin/webscr";
+            }
+            if (!String.IsNullOrEmpty(Settings.PayPalUrl))
+            {
+                url = Settings.PayPalUrl;
             }
             Trace.Write("Postback Address: " + url);
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;

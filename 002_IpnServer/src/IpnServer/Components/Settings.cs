@@ -31,6 +31,11 @@ namespace IpnServer
         public static string DatabaseType { get { return Get("DatabaseType"); } }
 
         /// <summary>
+        /// The address that posts are verified with, in place of PayPal's live or sandbox address (optional)
+        /// </summary>
+        public static string PayPalUrl { get { return Get("PayPalUrl"); } }
+
+        /// <summary>
         /// True to match products by item number alone
         /// </summary>
         public static bool DisablePriceChecking { get { return GetBool("DisablePriceChecking"); } }
