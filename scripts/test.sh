@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds every project, starts the IPN Server and its stand-ins (scripts/start.sh, in .run/test, on the
 # same ports as the README's start command, which must not be running), runs the tests on Mono, stops them.
-set -eu
+set -eu -o pipefail
 cd "$(dirname "$0")/.."
 dotnet build InfralutionIpnServer.slnx -nologo -v q
 export RUN_DIR=.run/test

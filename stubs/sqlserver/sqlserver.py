@@ -367,9 +367,11 @@ class Reader:
             if tds_type == 0x6D:
                 return struct.unpack("<d" if size == 8 else "<f", self.take(size))[0]
             if tds_type == 0x6E:
-                raw = self.take(size)
-                cents = (struct.unpack("<iI", raw)[0] << 32 | struct.unpack("<iI", raw)[1]) if size == 8 \
-                    else struct.unpack("<i", raw)[0]
+                if size == 8:
+                    high, low = struct.unpack("<iI", self.take(8))
+                    cents = high << 32 | low
+                else:
+                    cents = struct.unpack("<i", self.take(4))[0]
                 return float(decimal.Decimal(cents) / 10000)
             if tds_type == 0x6F:
                 return self.datetime(size)
