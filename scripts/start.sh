@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the IPN Server with its stand-ins, each on 127.0.0.1: the SQL Server stand-in (14330), an SMTP
-# stand-in writing a maildir (2525), the PayPal stand-in (8081), the Authentication Server stand-in (8082), then mono-fastcgi-server4 (9000) behind nginx (8080) serving
-# 002_IpnServer/src/IpnServer. A new database is installed and configured by the library's example.
+# stand-in writing a maildir (2525), the PayPal stand-in (8081), the Authentication Server stand-in (8082),
+# then mono-fastcgi-server4 (9000) behind nginx (8080) serving 002_IpnServer/src/IpnServer.
+# A new database is installed and configured by the library's example.
 # Their files and logs go to RUN_DIR (default .run); scripts/stop.sh stops them.
 set -eu
 cd "$(dirname "$0")/.."

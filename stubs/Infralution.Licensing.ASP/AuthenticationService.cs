@@ -12,8 +12,9 @@ namespace Infralution.Licensing.ASP
     /// </summary>
     public class AuthenticationService
     {
-        void Post(AuthenticatedLicenseParameters parameters, string method, NameValueCollection values)
+        void Post(AuthenticatedLicenseParameters parameters, string method, string key, NameValueCollection values)
         {
+            values["key"] = key;
             using (WebClient client = new WebClient())
             {
                 client.UploadValues(parameters.AuthenticationServerURL.TrimEnd('/') + "/" + method, values);
@@ -34,7 +35,6 @@ namespace Infralution.Licensing.ASP
             int? numFloatingLicenses, bool? blockTerminalServices, bool? detectClonedComputers)
         {
             NameValueCollection values = new NameValueCollection();
-            values["key"] = key;
             values["maxAuthentications"] = Format(maxAuthentications);
             values["maxDeauthentications"] = Format(maxDeauthentications);
             values["expiryDate"] = Format(expiryDate);
@@ -42,7 +42,7 @@ namespace Infralution.Licensing.ASP
             values["numFloatingLicenses"] = Format(numFloatingLicenses);
             values["blockTerminalServices"] = Format(blockTerminalServices);
             values["detectClonedComputers"] = Format(detectClonedComputers);
-            Post(parameters, "SetAuthenticationLimits", values);
+            Post(parameters, "SetAuthenticationLimits", key, values);
         }
 
         /// <summary>
@@ -51,9 +51,8 @@ namespace Infralution.Licensing.ASP
         public void SetAuthenticationData(AuthenticatedLicenseParameters parameters, string key, string authenticationData)
         {
             NameValueCollection values = new NameValueCollection();
-            values["key"] = key;
             values["authenticationData"] = authenticationData;
-            Post(parameters, "SetAuthenticationData", values);
+            Post(parameters, "SetAuthenticationData", key, values);
         }
 
         /// <summary>
@@ -62,9 +61,8 @@ namespace Infralution.Licensing.ASP
         public void SetExpiryDate(AuthenticatedLicenseParameters parameters, string key, DateTime expiryDate)
         {
             NameValueCollection values = new NameValueCollection();
-            values["key"] = key;
             values["expiryDate"] = Format(expiryDate);
-            Post(parameters, "SetExpiryDate", values);
+            Post(parameters, "SetExpiryDate", key, values);
         }
     }
 }
