@@ -124,6 +124,12 @@ namespace Tests
             string both = Ipn.NewId();
             Ipn.Post(Ipn.Cart(both, "ADDON", 1, "9.95", "WIDGET5", 1, "199.00"));
             Assert.Contains("Your license keys", Ipn.Mails(both + "@example.org").Single(m => m.StartsWith("Subject: Purchase - Widget Addon")));
+
+            // another item that matches no product is an error of its own, not a failed prerequisite check
+            string unknown = Ipn.NewId();
+            Ipn.Post(Ipn.Cart(unknown, "ADDON", 1, "9.95", "NOTHING", 1, "9.95"));
+            Assert.Contains("requires another of our products", Ipn.Mails(unknown + "@example.org").Single(m => m.StartsWith("Subject: Purchase - Widget Addon")));
+            Assert.Contains("No product matches Item Number: NOTHING", Ipn.Mails("admin@example.com").Single(m => m.StartsWith("Subject: Payment Error - Jo Buyer" + unknown)));
         }
 
         [Fact]

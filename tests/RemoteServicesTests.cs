@@ -57,6 +57,8 @@ namespace Tests
             NameValueCollection renewal = Subscription(subscription);
             renewal["payment_date"] = "10:00:00 Aug 01, 2026 PDT";
             Ipn.Post(renewal);
+            // PayPal delivers a notification again when it is not sure that it arrived
+            Ipn.Post(renewal);
             using (Database database = Ipn.OpenDatabase())
             {
                 List<Sale> sales = Ipn.Sales(database, subscription);
@@ -68,7 +70,9 @@ namespace Tests
                     DateTimeStyles.AdjustToUniversal);
                 Assert.InRange(expiry, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30.1));
             }
-            Assert.Equal(2, Ipn.Mails(subscription + "@example.org").Count);
+            List<string> mails = Ipn.Mails(subscription + "@example.org");
+            Assert.Equal(2, mails.Count(m => m.StartsWith("Subject: Purchase - Widget Service")));
+            Assert.Contains(mails, m => m.StartsWith("Subject: Error Processing Payment (" + renewal["txn_id"] + ")"));
 
             string suppressed = Ipn.NewId();
             Ipn.Post(Subscription(suppressed));

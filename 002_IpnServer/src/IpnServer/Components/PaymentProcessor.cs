@@ -58,21 +58,23 @@ namespace IpnServer
             {
                 try
                 {
-                    SmtpClient server = new SmtpClient(_ipnServer.MailServer, _ipnServer.SmtpPort);
-                    server.EnableSsl = _ipnServer.SmtpUseSSL;
-                    if (String.IsNullOrEmpty(_ipnServer.SmtpUserName))
+                    using (SmtpClient server = new SmtpClient(_ipnServer.MailServer, _ipnServer.SmtpPort))
                     {
-                        server.Credentials = new NetworkCredential();
-                    }
-                    else
-                    {
-                        server.Credentials = new NetworkCredential(_ipnServer.SmtpUserName, _ipnServer.SmtpPassword);
-                    }
-                    server.DeliveryMethod = SmtpDeliveryMethod.Network; 
+                        server.EnableSsl = _ipnServer.SmtpUseSSL;
+                        if (String.IsNullOrEmpty(_ipnServer.SmtpUserName))
+                        {
+                            server.Credentials = new NetworkCredential();
+                        }
+                        else
+                        {
+                            server.Credentials = new NetworkCredential(_ipnServer.SmtpUserName, _ipnServer.SmtpPassword);
+                        }
+                        server.DeliveryMethod = SmtpDeliveryMethod.Network; 
 
-                    // Send the message  
-                    server.Send(message);
-                    sent = true;
+                        // Send the message  
+                        server.Send(message);
+                        sent = true;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -415,7 +417,7 @@ namespace IpnServer
                 if (paymentItem.ipn_number != itemNumber)
                 {
                     Product prerequisiteProduct = _database.GetProductByIpnItemNumber(paymentItem.ipn_number);
-                    if (prerequisiteProduct.MatchesIpnPrerequisite(prerequisite))
+                    if (prerequisiteProduct != null && prerequisiteProduct.MatchesIpnPrerequisite(prerequisite))
                     {
                         return true;
                     }
@@ -751,6 +753,7 @@ namespace IpnServer
             sale.Distributor_ID = _ipnServer.Distributor_ID;
             sale.Customer_ID = _customer.ID;
             sale.Reference = _payment.subscription_id;
+            sale.Comments = _payment.transaction_id;
             sale.Quantity = 1;
             sale.Price = product.IpnCostPerUnit;
             sale.IsUpgrade = product.IpnIsUpgrade;
@@ -814,7 +817,6 @@ namespace IpnServer
                     }
                 }
             }
-            _log.WriteEndElement();
             
             // process the license key - this could be a new key for this transaction, or (in the case of
             // a subscription renewal) an existing key transferred from an  old subscription period
@@ -829,6 +831,7 @@ namespace IpnServer
                 }
                 _log.WriteElementString("LicenseKeys", keyText);
             }
+            _log.WriteEndElement();
 
             // send any purchase emails
             if (_payment.send_customer_emails)
@@ -987,6 +990,16 @@ namespace IpnServer
                     if (_database.SaleWithReferenceExists(transactionId))
                     {
                         SetError("Duplicate Transaction: " + transactionId);
+                    }
+                    else if (!String.IsNullOrEmpty(_payment.subscription_id))
+                    {
+                        // subscription sales are recorded against the subscription id with the transaction
+                        // id in their comments
+                        Sale latestSale = _database.GetLatestSaleByReference(_payment.subscription_id);
+                        if (latestSale != null && latestSale.Comments == transactionId)
+                        {
+                            SetError("Duplicate Transaction: " + transactionId);
+                        }
                     }
                 }
 
