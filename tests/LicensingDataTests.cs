@@ -72,6 +72,28 @@ namespace Tests
                 Services.Configure(database, File.ReadAllText(Services.ConfigureXml));
                 Assert.Null(database.GetIpnServer().APICredentials);
             }
+
+            // an Authentication database upgraded from 5.1.0 takes each key's earliest authentication date
+            using (Database database = Services.NewDatabase(SchemaKind.Authentication))
+            {
+                Services.Configure(database, AuthenticationProducts);
+                LicenseKey key = database.GetProduct(7).CreateLicenseKey(1);
+                Authentication first = Authenticate(database, key, "PC1");
+                first.FirstDate = new DateTime(2020, 1, 1);
+                first.Update();
+                Authenticate(database, key, "PC2");
+                foreach (string column in new[] { "LicenseKey FirstAuthenticationDate", "LicenseKey ChangedDate", "LicenseKey MaxDeauthentications",
+                    "LicenseKey ExpiryDate", "LicenseKey ExpiryDays", "LicenseKey NumFloatingLicenses", "LicenseKey BlockTerminalServices",
+                    "LicenseKey DetectClonedComputers", "Authentication Status", "Authentication RevokedCount", "Product KeyMaxDeauthentications",
+                    "Product ExpiryDays", "Product SetExpiryDateOnAuthentication", "Product KeyNumFloatingLicenses",
+                    "Product KeyBlockTerminalServices", "Product KeyDetectClonedComputers" })
+                {
+                    Scalar(database, "ALTER TABLE " + column.Replace(" ", " DROP COLUMN "));
+                }
+                Scalar(database, "UPDATE [System] SET [Schema]='5.1.0'");
+                database.InstallSchema(SchemaKind.Authentication);
+                Assert.Equal(new DateTime(2020, 1, 1), Scalar(database, "SELECT FirstAuthenticationDate FROM LicenseKey"));
+            }
         }
 
         [Fact]
@@ -95,7 +117,9 @@ namespace Tests
                 XmlNode addon = xml.SelectSingleNode("/Configure/Product[ID=5]");
                 addon.ParentNode.RemoveChild(addon);
                 xml.SelectSingleNode("/Configure/Product[ID=1]/IpnCostPerUnit").InnerText = "59.95";
+                xml.SelectSingleNode("/Configure/Product[ID=4]").AppendChild(xml.CreateElement("ImportAsUpgrade")).InnerText = "true";
                 Services.Configure(database, xml.OuterXml);
+                Assert.True(database.GetProduct(4).ImportAsUpgrade);
                 Assert.Null(database.GetProduct(5));
                 Assert.Equal(59.95m, database.GetProduct(1).IpnCostPerUnit);
                 Assert.Single(database.GetProductsByPrice(59.95m));

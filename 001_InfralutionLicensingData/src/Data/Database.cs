@@ -62,17 +62,22 @@ namespace Infralution.Licensing.Data {
 
             // check the schema
             if (checkSchema) {
-                ReadSchema();
-                if (_schemaKind == SchemaKind.Unknown) 
-                    throw new InvalidDataException("The database is not an ILS database");
-                if (_schemaKind == SchemaKind.LicenseTracker) 
-                {
-                    if (!_schemaVersion.StartsWith(LICENSE_TRACKER_SCHEMA_VERSION))
-                        throw new InvalidDataException(String.Format("Invalid License Tracker database version.  Expected ({0}) got ({1})", LICENSE_TRACKER_SCHEMA_VERSION, _schemaVersion));
+                try {
+                    ReadSchema();
+                    if (_schemaKind == SchemaKind.Unknown) 
+                        throw new InvalidDataException("The database is not an ILS database");
+                    if (_schemaKind == SchemaKind.LicenseTracker) 
+                    {
+                        if (!_schemaVersion.StartsWith(LICENSE_TRACKER_SCHEMA_VERSION))
+                            throw new InvalidDataException(String.Format("Invalid License Tracker database version.  Expected ({0}) got ({1})", LICENSE_TRACKER_SCHEMA_VERSION, _schemaVersion));
+                    }
+                    else 
+                        if (_schemaVersion != SERVER_SCHEMA_VERSION)
+                            throw new InvalidDataException(String.Format("Invalid server database version.  Expected ({0}) got ({1})", SERVER_SCHEMA_VERSION, _schemaVersion));
+                } catch {
+                    Dispose();
+                    throw;
                 }
-                else 
-                    if (_schemaVersion != SERVER_SCHEMA_VERSION)
-                        throw new InvalidDataException(String.Format("Invalid server database version.  Expected ({0}) got ({1})", SERVER_SCHEMA_VERSION, _schemaVersion));
             }
         }
 
@@ -1114,7 +1119,7 @@ namespace Infralution.Licensing.Data {
                     if (this.SchemaKind == SchemaKind.Authentication) {
                         // recompute the first authentication date from  authentication date
                         if (IsSqlServer) {
-                            cmd.CommandText = "UPDATE LicenseKey SET FirstAuthenticationDate = (SELECT Max(FirstDate) FROM Authentication WHERE Authentication.LicenseKey_ID=LicenseKey.ID)";
+                            cmd.CommandText = "UPDATE LicenseKey SET FirstAuthenticationDate = (SELECT Min(FirstDate) FROM Authentication WHERE Authentication.LicenseKey_ID=LicenseKey.ID)";
                         } else {
                             cmd.CommandText = "UPDATE LicenseKey SET FirstAuthenticationDate = DMin(\"FirstDate\",\"Authentication\",\"LicenseKey_ID=\" & ID)";
                         }

@@ -325,6 +325,7 @@ namespace Infralution.Licensing.Data
             this.IpnDownloadLocation = reader["IpnDownloadLocation"] as string;
             this.IpnDownloadPassword = reader["IpnDownloadPassword"] as string;
             this.IpnPrerequisiteItemNumber = reader["IpnPrerequisiteItemNumber"] as string;
+            this.ImportAsUpgrade = (bool)reader["ImportAsUpgrade"];
             this.ImportAsParentProduct = (bool)reader["ImportAsParentProduct"];
             this.KeyMaxAuthentications = Database.ReadNullableInt32(reader, "KeyMaxAuthentications");
             this.KeyMaxDeauthentications = Database.ReadNullableInt32(reader, "KeyMaxDeauthentications");
