@@ -71,6 +71,7 @@ namespace Tests
                 Assert.InRange(expiry, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30.1));
             }
             List<string> mails = Ipn.Mails(subscription + "@example.org");
+            Assert.Equal(3, mails.Count);
             Assert.Equal(2, mails.Count(m => m.StartsWith("Subject: Purchase - Widget Service")));
             Assert.Contains(mails, m => m.StartsWith("Subject: Error Processing Payment (" + renewal["txn_id"] + ")"));
 
