@@ -1,14 +1,14 @@
 #!/usr/bin/env bash
 # Starts the IPN Server with its stand-ins, each on 127.0.0.1: the SQL Server stand-in (14330), an SMTP
 # stand-in writing a maildir (2525), the PayPal stand-in (8081), the Authentication Server stand-in (8082),
-# then mono-fastcgi-server4 (9000) behind nginx (8080) serving 002_IpnServer/src/IpnServer.
+# then mono-fastcgi-server4 (9000) behind nginx (8080) serving IpnServer/src/IpnServer.
 # A new database is installed and configured by the library's example.
 # Their files and logs go to RUN_DIR (default .run); scripts/stop.sh stops them.
 set -eu
 cd "$(dirname "$0")/.."
 root=$(pwd)
 run=$(mkdir -p "${RUN_DIR:-.run}" && cd "${RUN_DIR:-.run}" && pwd)
-app=$root/002_IpnServer/src/IpnServer
+app=$root/IpnServer/src/IpnServer
 
 wait_port() {
     for _ in $(seq 1 100); do
@@ -30,9 +30,9 @@ start paypal /usr/bin/python3 stubs/paypal/paypal.py 8081 http://127.0.0.1:8080/
 start authserver /usr/bin/python3 stubs/authserver/authserver.py 8082 "$run/authserver"
 wait_port 14330
 if [ ! -f "$run/db/IpnServer.sqlite" ]; then
-    mono 001_InfralutionLicensingData/examples/ConfigureServer/bin/Debug/net48/ConfigureServer.exe \
+    mono InfralutionLicensingData/examples/ConfigureServer/bin/Debug/net48/ConfigureServer.exe \
         "Server=127.0.0.1,14330;Database=IpnServer;User Id=sa;Password=stand-in" IPN \
-        001_InfralutionLicensingData/examples/ConfigureServer/Configure.xml >"$run/configure.log"
+        InfralutionLicensingData/examples/ConfigureServer/Configure.xml >"$run/configure.log"
 fi
 mkdir -p "$app/logs"
 start fastcgi fastcgi-mono-server4 /applications=/:"$app" /socket=tcp:127.0.0.1:9000 /printlog

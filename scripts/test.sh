@@ -9,7 +9,7 @@ bash scripts/stop.sh
 rm -rf "$RUN_DIR"
 trap 'bash scripts/stop.sh' EXIT
 # the tests' custom key generator is loaded by the server from its bin folder, as a user's would be
-cp tests/bin/Debug/net48/Tests.dll 002_IpnServer/src/IpnServer/bin/
+cp tests/bin/Debug/net48/Tests.dll IpnServer/src/IpnServer/bin/
 bash scripts/start.sh
 status=0
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \

@@ -19,7 +19,7 @@ namespace Tests
     static class Ipn
     {
         public const string Page = "http://127.0.0.1:8080/Default.aspx";
-        public static readonly string AppPath = Path.Combine(Services.Root, "002_IpnServer/src/IpnServer");
+        public static readonly string AppPath = Path.Combine(Services.Root, "IpnServer/src/IpnServer");
         static readonly string RunPath = Path.Combine(Services.Root, Environment.GetEnvironmentVariable("RUN_DIR") ?? ".run/test");
         static readonly string MailPath = Path.Combine(RunPath, "mail/new");
 

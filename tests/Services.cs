@@ -11,7 +11,7 @@ namespace Tests
     static class Services
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        public static readonly string ConfigureXml = Path.Combine(Root, "001_InfralutionLicensingData/examples/ConfigureServer/Configure.xml");
+        public static readonly string ConfigureXml = Path.Combine(Root, "InfralutionLicensingData/examples/ConfigureServer/Configure.xml");
 
         public static string ConnectionString(string database)
         {
