@@ -447,7 +447,7 @@ namespace Infralution.Licensing.Data
                 }
 
                 // use transactions to make sure we don't get concurrency issues 
-                long siteSerialNo = 0;
+                long firstSerialNo = 0;
                 long maxSerialNo = LicenseParameters.MaxSerialNo;
                 using (DbCommand command = _database.Connection.CreateCommand())
                 {
@@ -460,12 +460,12 @@ namespace Infralution.Licensing.Data
                         int lastSerialNo = (int)command.ExecuteScalar();
 
                         // increment this to get the next serial number
-                        siteSerialNo = lastSerialNo + 1;
-                        if (siteSerialNo > maxSerialNo)
+                        firstSerialNo = lastSerialNo + 1;
+                        if (firstSerialNo > maxSerialNo)
                         {
-                            siteSerialNo = 1;
+                            firstSerialNo = 1;
                         }
-                        long lastSerialNoForProduct = siteSerialNo + (increment - 1);
+                        long lastSerialNoForProduct = firstSerialNo + (increment - 1);
                         if (lastSerialNoForProduct > maxSerialNo)
                         {
                             lastSerialNoForProduct -= maxSerialNo;
@@ -482,7 +482,7 @@ namespace Infralution.Licensing.Data
                     }
                     while (command.ExecuteNonQuery() == 0);
                 }
-                nextSerialNo = (int)siteSerialNo;
+                nextSerialNo = (int)firstSerialNo;
             }
             return nextSerialNo;
         }
@@ -634,12 +634,12 @@ namespace Infralution.Licensing.Data
             }
             else
             {
-                Type customerGeneratorType = Type.GetType(IpnCustomGenerator);
-                if (customerGeneratorType == null)
+                Type customGeneratorType = Type.GetType(IpnCustomGenerator);
+                if (customGeneratorType == null)
                 {
                     throw new TypeLoadException(string.Format("Cannot load CustomGenerator type ({0})", IpnCustomGenerator));
                 }
-                generator = customerGeneratorType.Assembly.CreateInstance(customerGeneratorType.FullName) as ICustomGenerator;
+                generator = customGeneratorType.Assembly.CreateInstance(customGeneratorType.FullName) as ICustomGenerator;
                 if (generator == null)
                 {
                     throw new InvalidCastException(string.Format("CustomGenerator type ({0}) does not implement ICustomGenerator interface", IpnCustomGenerator));
