@@ -162,7 +162,7 @@ namespace Infralution.Licensing.Data
         /// </summary>
         private object[] GetFieldValues()
         {
-            object[] fieldValues =  new object[] 
+            return new object[] 
 			{
 				"LastName", Database.Truncate(LastName, 50), 
                 "FirstName", Database.Truncate(FirstName, 50), 
@@ -178,7 +178,6 @@ namespace Infralution.Licensing.Data
                 "Phone", Database.Truncate(Phone,50), 
                 "Comments", Comments,
 			};
-            return fieldValues;
         }
     }
 }

@@ -245,8 +245,8 @@ namespace Infralution.Licensing.Data {
                 while (xmlReader.IsStartElement()) {
                     switch (xmlReader.Name) {
                         case "Distributor":
-                            Distributor Distributor = new Distributor(this, xmlReader);
-                            Distributor.UpdateOrInsert();
+                            Distributor distributor = new Distributor(this, xmlReader);
+                            distributor.UpdateOrInsert();
                             break;
                         case "IpnServer":
                             IpnServer ipnServer = new IpnServer(this, xmlReader);
@@ -328,7 +328,7 @@ namespace Infralution.Licensing.Data {
             List<Product> products = new List<Product>();
             using (DbCommand cmd = Connection.CreateCommand())
             {
-                cmd.CommandText = String.Format("SELECT * FROM Product WHERE IpnCostPerUnit=@pCost");
+                cmd.CommandText = "SELECT * FROM Product WHERE IpnCostPerUnit=@pCost";
                 AddInputParameter(cmd, "pCost", costPerUnit);
                 using (DbDataReader reader = cmd.ExecuteReader())
                 {
@@ -504,7 +504,7 @@ namespace Infralution.Licensing.Data {
         {
             using (DbCommand cmd = Connection.CreateCommand())
             {
-                cmd.CommandText = String.Format("SELECT * FROM Product WHERE Product.Parent_ID=@pValue", productID);
+                cmd.CommandText = "SELECT * FROM Product WHERE Product.Parent_ID=@pValue";
                 AddInputParameter(cmd, "pValue", productID);
                 return cmd.ExecuteReader();
             }

@@ -300,8 +300,7 @@ namespace Infralution.Licensing.Data
             {
                 command.CommandText = "SELECT COUNT(ID) FROM Authentication WHERE LicenseKey_ID=@pID AND Status<>2";
                 Database.AddInputParameter(command, "pID", ID);
-                int count = (int)command.ExecuteScalar();
-                return count;
+                return (int)command.ExecuteScalar();
             }
         }
 
@@ -317,8 +316,7 @@ namespace Infralution.Licensing.Data
                 command.CommandText = "SELECT COUNT(ID) FROM Authentication WHERE LicenseKey_ID=@pID AND Status=2 AND LastDate > @pDate";
                 Database.AddInputParameter(command, "pID", ID);
                 Database.AddInputParameter(command, "pDate", sinceDate);
-                int count = (int)command.ExecuteScalar();
-                return count;
+                return (int)command.ExecuteScalar();
             }
         }
 
@@ -332,8 +330,7 @@ namespace Infralution.Licensing.Data
             {
                 command.CommandText = "SELECT COUNT(ID) FROM Authentication WHERE LicenseKey_ID=@pID AND Status=2";
                 Database.AddInputParameter(command, "pID", ID);
-                int count = (int)command.ExecuteScalar();
-                return count;
+                return (int)command.ExecuteScalar();
             }
         }
 
