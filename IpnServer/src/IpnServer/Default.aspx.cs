@@ -239,7 +239,7 @@ namespace IpnServer
                 // check for live IPN receiving a test transaction 
                 if (payPalData.test_ipn && (!processor.IpnServer.AllowTestPost))
                 {
-                    payment.error = String.Format("IPN Test post received by live IPN");
+                    payment.error = "IPN Test post received by live IPN";
                     Trace.Warn(payment.error);
                 }
                 // check receiver email is correct

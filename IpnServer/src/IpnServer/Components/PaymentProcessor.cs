@@ -109,8 +109,7 @@ namespace IpnServer
         private void SendCustomerErrorEmail()
         {
             _trace.Write("SendCustomerErrorEmail");
-            string emailBody;
-            emailBody = GetEmailText("CustomerError.htm", null, null, 0);
+            string emailBody = GetEmailText("CustomerError.htm", null, null, 0);
             SendCustomerEmail("Error Processing Payment (" + _payment.transaction_id + ")", emailBody);
         }
 
@@ -409,7 +408,6 @@ namespace IpnServer
             {
                 return true;
             }
-            bool hasPrerequisite = false;
             string itemNumber = product.GetIpnItemNumber();
             foreach (Payment.Item paymentItem in _payment.items)
             {
@@ -423,7 +421,7 @@ namespace IpnServer
                     }
                 }
             }
-            return hasPrerequisite;
+            return false;
         }
 
         /// <summary>
@@ -455,7 +453,7 @@ namespace IpnServer
         /// <param name="customer">customer doing purchase</param>
         /// <param name="sale">sale for license key</param>
         /// <param name="paymentItem">payment item used</param>
-        private CustomGeneratorData GetCustomGeneratorData(Product product, Customer customer, Infralution.Licensing.Data.Sale sale, 
+        private CustomGeneratorData GetCustomGeneratorData(Product product, Customer customer, Sale sale, 
             Payment.Item paymentItem)
         {
             CustomGeneratorData data = new CustomGeneratorData(product.Name);
@@ -696,7 +694,7 @@ namespace IpnServer
                 CustomGeneratorData generatorData = GetCustomGeneratorData(product,_customer, sale, item);
                 if (generatorData != null)
                 {
-                    Infralution.Licensing.Data.LicenseKey[] licenseKeys = null;
+                    LicenseKey[] licenseKeys = null;
                     try
                     {
                         licenseKeys = saleProduct.CreateLicenseKeys(_ipnServer.Distributor_ID, generatorData, numKeys);
@@ -748,7 +746,7 @@ namespace IpnServer
 
             // create a sale against the current reference for the new period - putting the subscription ID
             // in the sale.Reference provides an audit trail for payments against each reference
-            Infralution.Licensing.Data.Sale sale = new Infralution.Licensing.Data.Sale(_database);
+            Sale sale = new Sale(_database);
             sale.Product_ID = saleProduct.ID;
             sale.Distributor_ID = _ipnServer.Distributor_ID;
             sale.Customer_ID = _customer.ID;
@@ -768,7 +766,7 @@ namespace IpnServer
             _log.WriteElementString("Upgrade", product.IpnIsUpgrade.ToString(CultureInfo.InvariantCulture));
 
             // generate/(activate) the license key
-            Infralution.Licensing.Data.LicenseKey licenseKey = null;
+            LicenseKey licenseKey = null;
 
             // check for renewing a key - this is done by retrieving the existing key for the previous subscription
             // and updating the expiry date on the authentication server - we do this if a subscription period is
@@ -779,7 +777,7 @@ namespace IpnServer
                 {
                     // remove the license key from the old reference so it does not appear as part
                     // of the product history
-                    Infralution.Licensing.Data.LicenseKey[] licenseKeys = currentSale.GetLicenseKeys();
+                    LicenseKey[] licenseKeys = currentSale.GetLicenseKeys();
                     if (licenseKeys.Length > 0)
                     {
                         licenseKey = licenseKeys[0];
