@@ -9,7 +9,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The IPN Server's jobs: IPN forms posted over HTTP to the hosted page
+    /// The IPN Server: IPN forms posted over HTTP to the hosted page
     /// </summary>
     public class IpnServerTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The licensing data library's jobs, run against the SQL Server stand-in
+    /// The licensing data library, run against the SQL Server stand-in
     /// </summary>
     public class LicensingDataTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The IPN Server's jobs that reach PayPal and the Authentication Server, through their stand-ins
+    /// The IPN Server's work that reaches PayPal and the Authentication Server, through their stand-ins
     /// </summary>
     public class RemoteServicesTests
     {
